@@ -1,0 +1,11 @@
+using System;
+
+namespace PasswordsService.Exceptions
+{
+	public class LoadBackupsException : Exception
+	{
+		public LoadBackupsException(Exception innerException) : base("", innerException)
+		{
+		}
+	}
+}

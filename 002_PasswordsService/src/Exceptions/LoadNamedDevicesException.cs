@@ -1,0 +1,11 @@
+using System;
+
+namespace PasswordsService.Exceptions
+{
+	public class LoadNamedDevicesException : Exception
+	{
+		public LoadNamedDevicesException(Exception innerException) : base("", innerException)
+		{
+		}
+	}
+}

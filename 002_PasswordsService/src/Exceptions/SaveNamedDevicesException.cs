@@ -1,0 +1,11 @@
+using System;
+
+namespace PasswordsService.Exceptions
+{
+	public class SaveNamedDevicesException : Exception
+	{
+		public SaveNamedDevicesException(Exception innerException) : base("", innerException)
+		{
+		}
+	}
+}

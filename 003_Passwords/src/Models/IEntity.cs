@@ -1,0 +1,7 @@
+namespace Passwords.Models {
+    /// <summary>
+    /// This class declares no members, and AlphaItem derives from Entity.
+    /// </summary>
+    internal class IEntity {
+    }
+}

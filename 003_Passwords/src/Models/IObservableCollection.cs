@@ -1,0 +1,10 @@
+namespace Passwords.Models
+{
+    class IObservableCollection<T>
+    {
+        public IObservableCollection()
+        { 
+        
+        }
+    }
+}

@@ -1,0 +1,9 @@
+namespace Passwords.Models
+{
+    /// <summary>
+    /// Declares no members.
+    /// </summary>
+    internal class IsolatedFileStream
+    {
+    }
+}

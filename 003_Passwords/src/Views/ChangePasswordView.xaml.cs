@@ -1,0 +1,17 @@
+using System.Windows.Controls;
+using Passwords.ViewModels;
+using System.Windows;
+
+namespace Passwords.Views
+{
+	public partial class ChangePasswordView : UserControl
+	{
+		/// <summary>
+		/// Code-behind only loads the XAML; behaviour lives in the bound view model.
+		/// </summary>
+		public ChangePasswordView()
+		{
+			InitializeComponent();
+		}
+	}
+}
