@@ -435,6 +435,12 @@ namespace Passwords {
             }
         }
         
+        public static string NewPasswordName {
+            get {
+                return ResourceManager.GetString("NewPasswordName", resourceCulture);
+            }
+        }
+        
         public static string NewPasswordTitle {
             get {
                 return ResourceManager.GetString("NewPasswordTitle", resourceCulture);

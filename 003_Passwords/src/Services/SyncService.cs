@@ -8,6 +8,7 @@ using Passwords.DAL;
 using Passwords.Models;
 using Passwords.Utils;
 using PasswordsService;
+using PasswordsService.Models;
 
 namespace Passwords.Services
 {

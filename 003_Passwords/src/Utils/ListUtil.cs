@@ -13,7 +13,7 @@ namespace Passwords.Utils
 		/// Small lists are patched in place so item animations run; large ones are rebuilt
 		/// wholesale.
 		/// </summary>
-		public static void Fill(ObservableCollection<PasswordContract> target, IList<PasswordContract> items)
+		public static void Fill(this ObservableCollection<PasswordContract> target, IList<PasswordContract> items)
 		{
 			if (items == null || items.Count == 0)
 			{

@@ -304,7 +304,7 @@ namespace Passwords.ViewModels
                         {
                             IsBusy = false;
                             var error = func.EndInvoke(result);
-                            if (error == PasswordError.NoError)
+                            if (error == PasswordError.Success)
                             {
                                 // A successful change goes back to the login screen, which also
                                 // logs out of the current session.

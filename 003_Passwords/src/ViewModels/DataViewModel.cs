@@ -653,7 +653,7 @@ namespace Passwords.ViewModels
         var srv = SyncContext.Current;
         if(srv != null) {
           // Nothing is saved when there is no current sync context.
-          var backup = srv.CreateNewBackup(Guid.Empty, srv.DeviceId);
+          var backup = srv.CreateNewBackup(Guid.NewGuid(), srv.DeviceId);
           backup.Name = Environment.MachineName;
           backup.DeviceId = srv.DeviceId;
           backup.DateCreated = DateTime.Now;
