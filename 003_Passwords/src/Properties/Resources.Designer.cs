@@ -48,15 +48,15 @@ namespace Passwords.Properties {
         }
 
         /// <summary>
-        ///   Looks up a localized string similar to EMPTY DATABASE!
-        ///
-        ///Your password database does not contain any password! Please create some passwords to work with this program. All changes will be backuped to the cloud and synchronized with all your devices so you can easily access your passwords wherever you are!
-        ///
-        ///Warning: Please make sure that you never forget your password! This is the master key for BOTH: your local databaseand the password stored in the cloud! If you lose your password you will never be able to access your password database again!
-        ///
-        ///Consider to make a backup from time to time to be prepared in case of a failure!
-        ///
-        ///Co [rest of string was truncated]&quot;;.
+        ///   Looks up a localized string similar to &lt;Backup xmlns:i=&quot;http://www.w3.org/2001/XMLSchema-instance&quot; xmlns=&quot;http://schemas.datacontract.org/2004/07/PasswordsService&quot;&gt;
+        ///  &lt;Categories&gt;
+        ///    &lt;CategoryContract&gt;
+        ///      &lt;Fields&gt;
+        ///        &lt;FieldContract&gt;
+        ///          &lt;FieldType&gt;4&lt;/FieldType&gt;
+        ///          &lt;Id&gt;5d01-1&lt;/Id&gt;
+        ///          &lt;Name&gt;User name&lt;/Name&gt; [rest of string was truncated]&quot;;.
+        ///   The seed store: the default template categories, no passwords, and the hash of the empty password.
         /// </summary>
         internal static string EmptyDb {
             get {
