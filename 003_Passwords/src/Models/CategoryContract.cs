@@ -73,10 +73,5 @@ namespace Passwords.Models
 		{
 			get { return string.IsNullOrEmpty(Id); }
 		}
-
-		public override string ToString()
-		{
-			return Name + ",  id=" + Id;
-		}
 	}
 }
