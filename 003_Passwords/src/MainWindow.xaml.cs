@@ -37,6 +37,11 @@ namespace Passwords
             base.OnClosing(e);
         }
 
+        private void EditField_GotKeyboardFocus(object sender, RoutedEventArgs e)
+        {
+            ((ListBoxItem)sender).IsSelected = true;
+        }
+
         private void ThumbButtonInfo_Click(object sender, EventArgs e)
         {
             App.ViewModel.AppDisplayMode = Models.AppDisplayMode.Login;
