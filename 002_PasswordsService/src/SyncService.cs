@@ -10,6 +10,8 @@ namespace PasswordsService
 	public class SyncService
 		: IPasswordSyncService
 	{
+		private byte[] passwordHash;
+
 		private BackupContext Context
 		{
 			get { return BackupContext.Current; }
@@ -30,6 +32,7 @@ namespace PasswordsService
 			}
 
 			Context.SyncMode = mode;
+			passwordHash = hash;
 			Context.RaiseStateChanged(ServiceState.Login);
 
             if (mode == SyncMode.Backup)
@@ -47,6 +50,7 @@ namespace PasswordsService
 		public void Logout(Guid sessionId)
 		{
 			Context.RaiseStateChanged(ServiceState.Logout);
+			passwordHash = null;
 
             if (this.Context.Backup != null)
             {
@@ -141,7 +145,8 @@ namespace PasswordsService
 
         public bool SelectBackup(Guid sessionId, int backupId)
         {
-            if (Context.Backups.Count > backupId && backupId >= 0)
+            // Only a backup made with the password of the login can be selected.
+            if (Context.Backups.Count > backupId && backupId >= 0 && BackupUtils.EqualsPassword(Context.Backups[backupId].PasswordHash, passwordHash))
             {
             	Context.Backup = Context.Backups[backupId];
             	return true;

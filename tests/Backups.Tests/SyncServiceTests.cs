@@ -88,6 +88,7 @@ namespace Backups.Tests
 
             var session = Guid.NewGuid();
             Assert.True(phone.Login(Guid.NewGuid(), session, new byte[] { 7, 7 }, SyncMode.Restore));
+            Assert.False(phone.SelectBackup(session, Assert.Single(phone.GetBackups(Guid.NewGuid(), new byte[] { 9 })).Id));
             Assert.True(phone.SelectBackup(session, found.Id));
             Assert.Equal(1, phone.GetCategoryCount(session));
             var category = phone.GetCategory(session, 0);

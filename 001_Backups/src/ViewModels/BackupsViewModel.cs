@@ -206,13 +206,10 @@ namespace Backups.ViewModels
         {
             if (this.isActive)
             {
-                // Cleared first so the Faulted handler can tell an exception message from an empty
-                // one.
+                // Cleared first so no text from an earlier run stays.
                 this.ServiceFaultMessage = "";
-                // Reads a fresh instance from the stored settings, so unsaved edits to the address
-                // are not used.
-                var settings = new AppSettings();
-                string siviceAddress = settings.ServiceAddress;
+                // Reads the stored address, so unsaved edits to the address are not used.
+                string siviceAddress = global::Backups.Properties.Settings.Default.ServiceName;
                 try
                 {
                     // A null or malformed address makes the Uri constructor throw, which is caught
@@ -234,11 +231,15 @@ namespace Backups.ViewModels
             }
             else
             {
-                // Only an opened host is closed; one that faulted or is still opening is left
+                // An opened host is closed and a faulted one aborted; one still opening is left
                 // alone.
                 if (this.backupService != null && this.backupService.State == CommunicationState.Opened)
                 {
                     this.backupService.Close();
+                }
+                else if (this.backupService != null && this.backupService.State == CommunicationState.Faulted)
+                {
+                    this.backupService.Abort();
                 }
             }
         }
@@ -265,11 +266,9 @@ namespace Backups.ViewModels
         private void backupService_Faulted(object sender, EventArgs e)
         {
             this.IsActive = false;
-            // Keeps an earlier exception message instead of overwriting it.
-            if (string.IsNullOrEmpty(this.ServiceFaultMessage))
-            {
-                this.ServiceFaultMessage = "Faulted";
-            }
+            // Replaces the Opening or Opened text; when Open throws, its catch writes the exception
+            // message after this.
+            this.ServiceFaultMessage = "Faulted";
         }
 
         private void BindCommands()
@@ -309,14 +308,14 @@ namespace Backups.ViewModels
             {
                 string filePath = folderDialog.FileName;
                 var serializer = new DataContractSerializer(typeof(Backup));
-                // Opened before the try block, so a missing or locked file throws out of this
-                // handler.
-                using (var fileStream = new FileStream(filePath, FileMode.Open, FileAccess.Read))
+                // Opened inside the try block, so a missing or locked file is reported like a bad
+                // one.
+                try
                 {
-                    try
+                    using (var fileStream = new FileStream(filePath, FileMode.Open, FileAccess.Read))
                     {
                         // A file holding another type gives null here; the next line then throws
-                        // and the catch only traces it.
+                        // and the catch reports it.
                         var backup = serializer.ReadObject(fileStream) as Backup;
 
                         // Change the id so that it doesn't collide with an existing backup
@@ -337,10 +336,11 @@ namespace Backups.ViewModels
                         // Inserted at the front so the newest import shows first.
                         Backups.Insert(0, backup);
                     }
-                    catch (Exception x)
-                    {
-                        Trace.WriteLine(x.Message);
-                    }
+                }
+                catch (Exception x)
+                {
+                    Trace.WriteLine(x.Message);
+                    MessageBox.Show(x.Message, folderDialog.Title);
                 }
             }
         }
@@ -364,9 +364,16 @@ namespace Backups.ViewModels
                     string filePath = folderDialog.FileName;
                     var serializer = new DataContractSerializer(typeof(Backup));
                     // FileMode.Create overwrites any existing file at that path.
-                    using (var fileStream = new FileStream(filePath, FileMode.Create, FileAccess.Write))
+                    try
                     {
-                        serializer.WriteObject(fileStream, backup);
+                        using (var fileStream = new FileStream(filePath, FileMode.Create, FileAccess.Write))
+                        {
+                            serializer.WriteObject(fileStream, backup);
+                        }
+                    }
+                    catch (Exception x)
+                    {
+                        MessageBox.Show(x.Message, folderDialog.Title);
                     }
                 }
             }
