@@ -90,6 +90,10 @@ namespace Passwords.Tests
                 context.WritePasswordHash(backup.PasswordHash);
                 Assert.False(context.Login(Secure("wrong")));
                 Assert.True(context.Login(fixture.Password));
+                var kept = SavePassword(context, "kept", "x");
+                var broken = new Backup { Categories = new ObservableCollection<CategoryContract>(), Passwords = new ObservableCollection<PasswordContract> { new PasswordContract { Name = "broken", EncryptedDetails = new byte[] { 1, 2, 3 } } } };
+                Assert.ThrowsAny<Exception>(() => context.RestoreBackup(broken));
+                Assert.Equal("kept", context.ReadPassword(kept.Guid).Name);
                 context.RestoreBackup(backup);
 
                 var id = context.ReadPasswordIds().Single();
@@ -124,6 +128,7 @@ namespace Passwords.Tests
                 Assert.Equal(1, found.PasswordCount);
                 var session = Guid.NewGuid();
                 Assert.True(phone.Login(Guid.NewGuid(), session, hash, SyncMode.Restore));
+                Assert.False(phone.SelectBackup(session, Assert.Single(phone.GetBackups(Guid.NewGuid(), new byte[] { 1, 2, 3 })).Id));
                 Assert.True(phone.SelectBackup(session, found.Id));
                 Assert.Equal(1, phone.GetCategoryCount(session));
                 var category = phone.GetCategory(session, 0);

@@ -3,6 +3,7 @@ using System.Linq;
 using System.Security;
 using Passwords.DAL;
 using Passwords.Exceptions;
+using Passwords.Models;
 using Passwords.Properties;
 using Passwords.Utils;
 using Xunit;
@@ -31,13 +32,22 @@ namespace Passwords.Tests
                 Assert.Throws<NotLoggedException>(() => context.ReadPassword(Guid.NewGuid()));
                 Assert.False(context.Login(Secure("guess")));
                 Assert.True(context.Login(new SecureString()));
-                id = SavePassword(context, "mail", "me@example.com").Guid.ToString();
+                var password = SavePassword(context, "mail", "me@example.com");
+                password.Fields.Single().InputScope = PhoneInputScopeNameValue.Password;
+                context.SavePassword(password, false, false);
+                id = password.Guid.ToString();
             }
             using (var context = new DataContext())
             {
                 Assert.True(context.Login(new SecureString()));
                 Assert.Equal("mail", context.ReadPassword(id).Name);
-                Assert.Equal("me@example.com", context.ReadPasswordFields(id).Single().Value);
+                var field = context.ReadPasswordFields(id).Single();
+                Assert.Equal("me@example.com", field.Value);
+                Assert.True(field.IsPassword);
+
+                var key = context.Aes.Key;
+                Assert.True(context.Logout());
+                Assert.NotEqual(key, context.Aes.Key);
             }
         }
 
@@ -66,7 +76,10 @@ namespace Passwords.Tests
             using (var context = new DataContext())
             {
                 context.Login(new SecureString());
-                id = SavePassword(context, "mail", "me@example.com").Guid.ToString();
+                var password = SavePassword(context, "mail", "me@example.com");
+                password.CategoryIds = new[] { "web" };
+                context.SavePassword(password, false, false);
+                id = password.Guid.ToString();
 
                 Assert.Equal(PasswordError.TooShort, context.ChangePassword(new SecureString(), Secure("abc")));
                 Assert.Equal(PasswordError.WrongPassword, context.ChangePassword(Secure("wrong"), Secure("newpass")));
@@ -79,6 +92,14 @@ namespace Passwords.Tests
                 Assert.True(context.Login(Secure("newpass")));
                 Assert.Equal("mail", context.ReadPassword(id).Name);
                 Assert.Equal("me@example.com", context.ReadPasswordFields(id).Single().Value);
+
+                Assert.True(context.ChangePassword("newpass", "otherpass"));
+                Assert.Equal(new[] { "web" }, context.ReadPassword(id).CategoryIds);
+
+                // Passwords that differ only in characters outside the ANSI code page still differ.
+                Assert.Equal(PasswordError.Success, context.ChangePassword(Secure("otherpass"), Secure("\u5bc6\u5bc6\u5bc6\u5bc6")));
+                Assert.Equal(PasswordError.Success, context.ChangePassword(Secure("\u5bc6\u5bc6\u5bc6\u5bc6"), Secure("\u5bc6\u5bc6\u4ec6\u4ec6")));
+                Assert.True(context.Login(Secure("\u5bc6\u5bc6\u4ec6\u4ec6")));
             }
         }
     }

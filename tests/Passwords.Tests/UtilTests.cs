@@ -36,6 +36,14 @@ namespace Passwords.Tests
             bank.Name = "Zoo";
             categories.Reorder(bank, "Bank");
             Assert.Equal(new[] { "Email", "Web", "Zoo" }, categories.Select(c => c.Name));
+
+            // An entry without a name sorts first and later inserts pass it.
+            categories.SortInto(new CategoryContract());
+            categories.SortInto(new CategoryContract { Name = "Bank" });
+            Assert.Equal(new[] { null, "Bank", "Email", "Web", "Zoo" }, categories.Select(c => c.Name));
+            passwords.SortInto(new PasswordContract());
+            passwords.SortInto(new PasswordContract { Name = "alpha" });
+            Assert.Equal(new[] { null, "alpha", "bravo" }, passwords.Take(3).Select(p => p.Name));
         }
 
         [Fact]
@@ -48,6 +56,11 @@ namespace Passwords.Tests
 
             var digits = PasswordUtility.GeneratePassword(Complexity.Digits, 6);
             Assert.Matches("^[0-9]{6}$", digits);
+
+            for (int i = 0; i < 30; i++)
+            {
+                Assert.Matches("[.,;:#*+!%&()?<>=-]", PasswordUtility.GeneratePassword(Complexity.Complex | Complexity.Lowercase, 6));
+            }
         }
 
         [Fact]

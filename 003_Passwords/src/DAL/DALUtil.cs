@@ -174,7 +174,8 @@ namespace Passwords.DAL
         {
             if (a.Length != b.Length) { return false; }
 
-            var chars = a.Length;
+            // Compared as UTF-16, so characters outside the ANSI code page stay apart.
+            var chars = a.Length * 2;
             var aa = new byte[chars];
             var bb = new byte[chars];
 
@@ -182,8 +183,8 @@ namespace Passwords.DAL
             var bstr = IntPtr.Zero;
             try
             {
-                astr = Marshal.SecureStringToGlobalAllocAnsi(a);
-                bstr = Marshal.SecureStringToGlobalAllocAnsi(b);
+                astr = Marshal.SecureStringToGlobalAllocUnicode(a);
+                bstr = Marshal.SecureStringToGlobalAllocUnicode(b);
 
                 Marshal.Copy(astr, aa, 0, chars);
                 Marshal.Copy(bstr, bb, 0, chars);
@@ -192,8 +193,8 @@ namespace Passwords.DAL
             }
             finally
             {
-                if (astr != IntPtr.Zero) { Marshal.ZeroFreeGlobalAllocAnsi(astr); }
-                if (bstr != IntPtr.Zero) { Marshal.ZeroFreeGlobalAllocAnsi(bstr); }
+                if (astr != IntPtr.Zero) { Marshal.ZeroFreeGlobalAllocUnicode(astr); }
+                if (bstr != IntPtr.Zero) { Marshal.ZeroFreeGlobalAllocUnicode(bstr); }
                 aa.Zero();
                 bb.Zero();
             }

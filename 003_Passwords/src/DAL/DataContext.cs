@@ -446,12 +446,8 @@ namespace Passwords.DAL
                 var fieldCollection = new FieldCollection { Fields = password.Fields.ToArray() };
                 SavePasswordFields(passwordId, fieldCollection);
             }
-            else
-            {
-                // IsModified is cleared only on the bodyOnly path; a full save leaves the flag
-                // unchanged.
-                password.IsModified = false;
-            }
+            // IsModified is cleared once the password is written, on either path.
+            password.IsModified = false;
             return true;
         }
         /// <summary>
@@ -686,9 +682,10 @@ namespace Passwords.DAL
         /// <returns><see langword="true"/> if user is successfuly logged out, otherwise <see langword="false"/>.</returns>
         public bool Logout()
         {
-            // Zeroes the key and IV arrays before marking the session as logged out.
-            DALUtil.Zero(this.Aes.Key);
-            DALUtil.Zero(this.Aes.IV);
+            // The Key and IV getters return copies, so Clear zeroes the AES object's own key and IV;
+            // a new one takes its place for the next login.
+            this.Aes.Clear();
+            this.Aes = new AesManaged();
             this.IsLogged = false;
             return true;
         }
@@ -846,9 +843,9 @@ namespace Passwords.DAL
                                 foreach (var pid in temp.ReadPasswordIds())
                                 {
                                     var p = temp.ReadPassword(pid);
-                                    // createCategoryIds stays at its default of true here, so
-                                    // CategoryIds is rebuilt from the Categories objects.
-                                    this.SavePassword(p, bodyOnly: true);
+                                    // The stored category ids are kept, as in the SecureString
+                                    // overload; the Categories objects are not loaded here.
+                                    this.SavePassword(p, bodyOnly: true, createCategoryIds: false);
                                     fieldCollection.Fields = temp.ReadPasswordFields(pid).ToArray();
                                     this.SavePasswordFields(pid, fieldCollection);
                                 }
@@ -927,8 +924,9 @@ namespace Passwords.DAL
             {
                 throw new ArgumentNullException("backup");
             }
-            // The existing data is wiped before the backup is written, so a failure partway
-            // through leaves only part of the data.
+            // All fields are decrypted first, so a backup that fails to decrypt throws before the
+            // existing data is wiped; a failure while writing still leaves only part of the data.
+            var fields = backup.Passwords.Select(this.DecryptFields).ToArray();
             this.DeleteDatabase();
             this.CreateFolders();
             this.WritePasswordHash(backup.PasswordHash);
@@ -936,11 +934,11 @@ namespace Passwords.DAL
             {
                 SaveCategory(c);
             }
+            int index = 0;
             foreach (PasswordContract p in backup.Passwords)
             {
-                // DecryptFields returns null when there are no encrypted details or when
-                // decryption fails.
-                p.Fields = new ObservableChildCollection<FieldContract>(p, DecryptFields(p));
+                // DecryptFields returns null when there are no encrypted details.
+                p.Fields = new ObservableChildCollection<FieldContract>(p, fields[index++]);
                 this.SavePassword(p, bodyOnly: false, createCategoryIds: false);
             }
 
@@ -948,7 +946,7 @@ namespace Passwords.DAL
 
         /// <summary>
         /// Decrypts a field array from the password's EncryptedDetails using the current key.
-        /// Returns null when there are no details or decryption fails.
+        /// Returns null when there are no details; a decryption failure is thrown.
         /// </summary>
         private IEnumerable<FieldContract> DecryptFields(PasswordContract password)
         {
@@ -976,10 +974,12 @@ namespace Passwords.DAL
             }
             catch
             {
-                // Breaks into an attached debugger on a decrypt failure; with no debugger
-                // attached, null is returned.
-                System.Diagnostics.Debugger.Break();
-                return null;
+                // Breaks into an attached debugger on a decrypt failure, then passes the error on.
+                if (System.Diagnostics.Debugger.IsAttached)
+                {
+                    System.Diagnostics.Debugger.Break();
+                }
+                throw;
             }
         }
 

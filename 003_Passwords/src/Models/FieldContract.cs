@@ -126,6 +126,15 @@ namespace Passwords.Models
 		{
 			return string.Format("{0}={1}   (id={2})", Name, Value, Id);
 		}
+
+		/// <summary>
+		/// The serializer sets fieldType without the FieldType setter, so IsPassword follows it here.
+		/// </summary>
+		[OnDeserialized]
+		private void OnDeserialized(StreamingContext context)
+		{
+			this.isPassword = this.fieldType == (int)PhoneInputScopeNameValue.Password;
+		}
 	}
 
 	[DataContract(Namespace = "http://schemas.datacontract.org/2004/07/PasswordsService")]

@@ -158,6 +158,7 @@ namespace Passwords.Services
             {
                 Passwords.Remove(result);
                 OnPropertyChanged("PasswordCount");
+                OnPropertyChanged("Text");
             }
         }
 

@@ -673,7 +673,8 @@ namespace Passwords.Services
                 if (backup.Passwords.Count > index && index >= 0)
                 {
                     PasswordContract password = backup.Passwords[index];
-                    if (Sync)
+                    // An item asked for again is listed once, since the saved table is keyed by id.
+                    if (Sync && !syncItems.Exists(i => i.Id == password.Guid.ToString()))
                     {
                         syncItems.Add(new SyncItem { Id = password.Guid.ToString() });
                     }
@@ -702,7 +703,7 @@ namespace Passwords.Services
                 if (backup.Categories.Count > index && index >= 0)
                 {
                     CategoryContract category = backup.Categories[index];
-                    if (Sync)
+                    if (Sync && !syncItems.Exists(i => i.Id == category.Id))
                     {
                         syncItems.Add(new SyncItem { Id = category.Id });
                     }

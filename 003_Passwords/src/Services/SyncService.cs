@@ -19,6 +19,7 @@ namespace Passwords.Services
 		private ServiceHost host;
 		private bool isFaulted;
 		private string serviceError;
+		private byte[] passwordHash;
 
 		public SyncService()
 		{
@@ -106,6 +107,7 @@ namespace Passwords.Services
 			Context = SyncContext.Current;
 			Context.DataContext = DataContext;
 			Context.SyncMode = mode;
+			passwordHash = hash;
 			Context.SetPassword(password);
 			Context.PrepareSync(deviceId);
 			if (password != null && !password.IsReadOnly())
@@ -232,7 +234,8 @@ namespace Passwords.Services
 				return false;
 			}
 
-			if ((Context.Backups.Count > backupId) && (backupId >= 0))
+			// Only a backup made with the password of the login can be selected.
+			if ((Context.Backups.Count > backupId) && (backupId >= 0) && BackupUtils.EqualsPassword(Context.Backups[backupId].PasswordHash, passwordHash))
 			{
 				Context.Backup = Context.Backups[backupId];
 				return true;
@@ -305,6 +308,7 @@ namespace Passwords.Services
 		{
 			var uri = ServiceUtil.ServiceUri;
 			var serviceHost = new ServiceHost(this,new Uri(uri));
+			serviceHost.Faulted += host_Faulted;
 			serviceHost.UnknownMessageReceived += (a,b) => Trace.WriteLine("Unknown message received.");
 			return serviceHost;
 		}

@@ -35,11 +35,11 @@ namespace Passwords.Utils
             // a pending rename.
             if (x == this.password)
             {
-                return string.CompareOrdinal(this.CompareName.ToLowerInvariant(), this.name);
+                return string.CompareOrdinal(this.CompareName?.ToLowerInvariant(), this.name);
             }
             else
             {
-                return string.CompareOrdinal(x.Name.ToLowerInvariant(), this.name);
+                return string.CompareOrdinal(x.Name?.ToLowerInvariant(), this.name);
             }
         }
     }

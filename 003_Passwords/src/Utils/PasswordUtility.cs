@@ -116,7 +116,7 @@ namespace Passwords.Utils
 
             var temp = sb.ToString();
 
-            if (randomNumbers.Length > 3 && complexity == Complexity.Complex)
+            if (randomNumbers.Length > 3 && HasComplex(complexity))
             {
                 // Ensure to have at least 1 complex character
                 if (temp.IndexOfAny(complex.ToArray()) < 0)
@@ -140,6 +140,7 @@ namespace Passwords.Utils
                 }
             }
 
+            rand.Dispose();
             temp = sb.ToString();
             return temp;
         }
