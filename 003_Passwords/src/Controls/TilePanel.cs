@@ -59,7 +59,7 @@ namespace Passwords.Controls
             int rowsOnPage = (int)(finalSize.Height / this.TileHeight);
             // When every child fits in one column of the given height, a single full-width column
             // is used.
-            int columnsOnPage = (rowsOnPage > count) ? 1 : Math.Max(1, (int)(finalSize.Width / this.TileWidth));
+            int columnsOnPage = (rowsOnPage >= count) ? 1 : Math.Max(1, (int)(finalSize.Width / this.TileWidth));
             if (columnsOnPage > MAX_TILES)
                 columnsOnPage = MAX_TILES;
             int rows = (count + columnsOnPage - 1) / columnsOnPage;

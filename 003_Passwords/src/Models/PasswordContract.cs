@@ -149,8 +149,8 @@ namespace Passwords.Models
         }
 
         /// <summary>
-        /// Clears, then refills with QuietMode on so the bulk add does not raise per-item changes.
-        /// Nothing happens when ViewModel is null.
+        /// Clears and refills with QuietMode on, so loading does not raise changes or mark the
+        /// password modified. Nothing happens when ViewModel is null.
         /// </summary>
         public void LoadFields()
         {
@@ -158,9 +158,9 @@ namespace Passwords.Models
             {
                 // Goes through the Fields property so the collection exists first.
                 ObservableChildCollection<FieldContract> fs = this.Fields;
+                fs.QuietMode = true;
                 fs.Clear();
                 IEnumerable<FieldContract> all = ViewModel.Context.ReadPasswordFields(Guid.ToString());
-                fs.QuietMode = true;
                 if (all != null)
                 foreach (FieldContract contract in all)
                 {

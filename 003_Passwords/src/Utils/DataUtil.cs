@@ -273,9 +273,6 @@ namespace Passwords.Utils
       {
         foreach (FieldContract field in category.Fields)
         {
-          // Make sure that a field is not mistaken for a custom field if it becomes one
-          // after a template change.
-          field.IsCustom = false;
           FieldContract passwordField = password.FindField(field.Id);
           if (passwordField != null)
           {
@@ -289,6 +286,9 @@ namespace Passwords.Utils
           // to make sure we keep all passwords up to date.
           FieldContract field2 = passwordField ?? field.Clone();
           field2.Name = field.Name;
+          // Make sure that a field is not mistaken for a custom field if it becomes one
+          // after a template change.
+          field2.IsCustom = false;
           collection.Add(field2);
         }
       }

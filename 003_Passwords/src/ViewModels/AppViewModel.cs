@@ -386,15 +386,26 @@ namespace Passwords.ViewModels
             e.Handled = true;
             var passwordBox = e.Parameter as PasswordBox;
             var password = passwordBox.SecurePassword;
-            // Ignores the command while a context is already open, so a second click during a
-            // pending login starts no second login.
-            if (context == null && password != null)
+            // Ignores the command while a login is pending or a context is already open, so a
+            // second click starts no second login.
+            if (context == null && !IsBusy && password != null)
             {
                 IsBusy = true;
                 Func<SecureString, bool> action = p => Login(p);
                 AsyncCallback callback = result =>
                 {
-                    var success = action.EndInvoke(result);
+                    // A backup that can't be restored throws out of Login; it fails the login and
+                    // its message is shown.
+                    var success = false;
+                    string error = null;
+                    try
+                    {
+                        success = action.EndInvoke(result);
+                    }
+                    catch (Exception ex)
+                    {
+                        error = ex.Message;
+                    }
                     Application.Current.Dispatcher.Invoke(new Action(() =>
                     {
                         IsBusy = false;
@@ -410,6 +421,10 @@ namespace Passwords.ViewModels
                             LoginError = true;
                             context.Dispose();
                             context = null;
+                            if (error != null)
+                            {
+                                MessageBox.Show(error);
+                            }
                         }
                     }));
                 };
@@ -431,6 +446,12 @@ namespace Passwords.ViewModels
                                     new DataContext("open");
             if (backup != null)
             {
+                // A restore writes into the current store, so a password that doesn't match the
+                // backup fails before the store's hash is replaced.
+                if (backup.Restore && !DALUtil.IsEqual(DALUtil.ComputeHash(password), backup.PasswordHash))
+                {
+                    return false;
+                }
                 // With a backup, its stored hash is written first so the typed password is checked
                 // against the backup rather than the current store.
                 context.WritePasswordHash(backup.PasswordHash);
@@ -452,8 +473,9 @@ namespace Passwords.ViewModels
         private void BackCommand(object sender, ExecutedRoutedEventArgs e)
         {
             e.Handled = true;
-            ParentAppDisplayMode = parentAboutMode;
+            // The mode is set first, because its setter makes About the parent.
             AppDisplayMode = aboutMode;
+            ParentAppDisplayMode = parentAboutMode;
         }
 
         private void LogoutCommand(object sender, ExecutedRoutedEventArgs e)

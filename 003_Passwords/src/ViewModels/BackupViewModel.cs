@@ -155,9 +155,16 @@ namespace Passwords.ViewModels
                     string filename = dlg.FileName;
 
                     var dct = new DataContractSerializer(typeof(Backup));
-                    using (var stream = new FileStream(filename, FileMode.Create, FileAccess.Write))
+                    try
                     {
-                        dct.WriteObject(stream, backup);
+                        using (var stream = new FileStream(filename, FileMode.Create, FileAccess.Write))
+                        {
+                            dct.WriteObject(stream, backup);
+                        }
+                    }
+                    catch (Exception ex)
+                    {
+                        MessageBox.Show(ex.Message, dlg.Title);
                     }
                 }
             }
@@ -178,9 +185,9 @@ namespace Passwords.ViewModels
                 string filename = dlg.FileName;
 
                 var dct = new DataContractSerializer(typeof(Backup));
-                using (var stream = new FileStream(filename, FileMode.Open, FileAccess.Read))
+                try
                 {
-                    try
+                    using (var stream = new FileStream(filename, FileMode.Open, FileAccess.Read))
                     {
                         var backup = dct.ReadObject(stream) as Backup;
                         backup.Id = Guid.NewGuid(); // Generate a new id
@@ -195,9 +202,10 @@ namespace Passwords.ViewModels
                         this.SyncContext.SaveBackup(backup, BackupState.Uploaded);
                         this.Backups.Insert(0, backup);
                     }
-                    catch (Exception)
-                    {
-                    }
+                }
+                catch (Exception ex)
+                {
+                    MessageBox.Show(ex.Message, dlg.Title);
                 }
             }
         }

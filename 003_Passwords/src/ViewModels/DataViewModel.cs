@@ -41,11 +41,12 @@ namespace Passwords.ViewModels
     }
 
     /// <summary>
-    /// The finalizer calls Dispose, which reads Application.Current, from the finalizer thread.
+    /// The finalizer hands Dispose to the application's dispatcher, because the main window it
+    /// reads belongs to the UI thread.
     /// </summary>
     ~DataViewModel()
     {
-      Dispose();
+      Application.Current?.Dispatcher.BeginInvoke(new Action(Dispose));
     }
 
     public bool IsSearchEmpty
@@ -232,13 +233,13 @@ namespace Passwords.ViewModels
       get {
         return isCategoryModified;
       }
-      // The flag is copied to the selected category, which need not be the edit category.
+      // The flag is copied to the category being edited.
       private set {
         if(isCategoryModified == value)
           return;
         isCategoryModified = value;
-        if(selectedCategory != null)
-          selectedCategory.IsModified = value;
+        if(editCategory != null)
+          editCategory.IsModified = value;
         OnPropertyChanged("IsCategoryModified");
       }
     }
@@ -1010,6 +1011,10 @@ namespace Passwords.ViewModels
       };
       this.Passwords.Add(password);
       SelectedPassword = password;
+      // Selecting the new password drops the checkboxes; when already editing, the unchanged mode
+      // would not rebuild them, so the mode is entered again.
+      if(AppDisplayMode == Models.AppDisplayMode.EditPassword)
+        OnAppDisplayModeChanged(AppDisplayMode);
       AppDisplayMode = Models.AppDisplayMode.EditPassword;
       if(selectedCategory != null) {
         var selected =

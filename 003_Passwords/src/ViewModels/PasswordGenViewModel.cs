@@ -27,8 +27,8 @@ namespace Passwords.ViewModels
 		}
 
 		/// <summary>
-		/// Unbinds the generate command; also reached from the finalizer, so it must tolerate
-		/// running without a prior explicit call.
+		/// Unbinds the generate command; the finalizer also queues it on the UI thread, so it must
+		/// tolerate running without a prior explicit call.
 		/// </summary>
 		public void Dispose()
 		{
@@ -38,7 +38,8 @@ namespace Passwords.ViewModels
 
 		~PasswordGenViewModel()
 		{
-			Dispose();
+			// The main window belongs to the UI thread, so Dispose runs on its dispatcher.
+			Application.Current?.Dispatcher.BeginInvoke(new Action(Dispose));
 		}
 
 		public string StrengthText
