@@ -21,7 +21,7 @@ namespace PasswordsService
 
 		public string Ping(string value)
 		{
-			return (DateTime.Now) + ":" + value;
+			return DateTime.Now + ":" + value;
 		}
 
 		public bool Login(Guid deviceId, Guid sessionId, byte[] hash, SyncMode mode)

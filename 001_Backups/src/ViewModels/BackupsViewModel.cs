@@ -209,12 +209,12 @@ namespace Backups.ViewModels
                 // Cleared first so no text from an earlier run stays.
                 this.ServiceFaultMessage = "";
                 // Reads the stored address, so unsaved edits to the address are not used.
-                string siviceAddress = global::Backups.Properties.Settings.Default.ServiceName;
+                string serviceAddress = global::Backups.Properties.Settings.Default.ServiceName;
                 try
                 {
                     // A null or malformed address makes the Uri constructor throw, which is caught
                     // below.
-                    this.backupService = new ServiceHost(typeof(PasswordsService.SyncService), new Uri(siviceAddress));
+                    this.backupService = new ServiceHost(typeof(PasswordsService.SyncService), new Uri(serviceAddress));
                     backupService.Faulted += this.backupService_Faulted;
                     backupService.Closed += this.backupService_Closed;
                     backupService.Opening += this.backupService_Opening;
@@ -296,17 +296,17 @@ namespace Backups.ViewModels
 
         private void OnImportBackup(object sender, ExecutedRoutedEventArgs e)
         {
-            var folderDialog = new OpenFileDialog()
+            var fileDialog = new OpenFileDialog()
             {
                 Title = "Import Backup",
                 DefaultExt = ".xml",
                 Filter = "xml|*.xml|Text|*.txt|All Files|*.*"
             };
 
-            bool? dialogResult = folderDialog.ShowDialog();
+            bool? dialogResult = fileDialog.ShowDialog();
             if (dialogResult.HasValue && dialogResult.Value)
             {
-                string filePath = folderDialog.FileName;
+                string filePath = fileDialog.FileName;
                 var serializer = new DataContractSerializer(typeof(Backup));
                 // Opened inside the try block, so a missing or locked file is reported like a bad
                 // one.
@@ -340,7 +340,7 @@ namespace Backups.ViewModels
                 catch (Exception x)
                 {
                     Trace.WriteLine(x.Message);
-                    MessageBox.Show(x.Message, folderDialog.Title);
+                    MessageBox.Show(x.Message, fileDialog.Title);
                 }
             }
         }
@@ -351,17 +351,17 @@ namespace Backups.ViewModels
             var backup = this.selectedBackups != null ? this.selectedBackups.Cast<Backup>().FirstOrDefault() : null;
             if (backup != null)
             {
-                var folderDialog = new SaveFileDialog()
+                var fileDialog = new SaveFileDialog()
                     {
                         Title = "Export Backup",
                         DefaultExt = ".xml",
                         Filter = "xml|*.xml|Text|*.txt|All Files|*.*"
                     };
 
-                bool? dialogResult = folderDialog.ShowDialog();
+                bool? dialogResult = fileDialog.ShowDialog();
                 if (dialogResult.HasValue && dialogResult.Value)
                 {
-                    string filePath = folderDialog.FileName;
+                    string filePath = fileDialog.FileName;
                     var serializer = new DataContractSerializer(typeof(Backup));
                     // FileMode.Create overwrites any existing file at that path.
                     try
@@ -373,7 +373,7 @@ namespace Backups.ViewModels
                     }
                     catch (Exception x)
                     {
-                        MessageBox.Show(x.Message, folderDialog.Title);
+                        MessageBox.Show(x.Message, fileDialog.Title);
                     }
                 }
             }
@@ -394,12 +394,12 @@ namespace Backups.ViewModels
                 // change the collection being enumerated.
                 foreach (var backup in this.selectedBackups.Cast<Backup>().ToArray())
                 {
-                    this.DeleteBackups(backup);
+                    this.DeleteBackup(backup);
                 }
             }
         }
 
-        public void DeleteBackups(Backup backup)
+        public void DeleteBackup(Backup backup)
         {
             // The context decides whether the backup leaves the list.
             this.context.DeleteBackup(backup);

@@ -383,8 +383,7 @@ namespace PasswordsService.Models
 
 		public Backup FindBackup(Guid clientId)
 		{
-			var backup = this.backups.Where(b => b.Id == clientId).FirstOrDefault();
-			return backup;
+			return this.backups.Where(b => b.Id == clientId).FirstOrDefault();
 		}
 
 		public int CountPasswords(Guid client)
