@@ -14,14 +14,13 @@ namespace Passwords.DAL
     //     com.symantec.passwordhash2
     internal static class DALUtil
     {
-        public static string AsString(this System.Security.SecureString secure)
+        public static string AsString(this SecureString secure)
         {
             IntPtr valuePtr = IntPtr.Zero;
             try
             {
                 valuePtr = Marshal.SecureStringToCoTaskMemUnicode(secure);
-                string value = Marshal.PtrToStringUni(valuePtr);
-                return value;
+                return Marshal.PtrToStringUni(valuePtr);
             }
             finally
             {
@@ -67,8 +66,7 @@ namespace Passwords.DAL
 
             using (var hmac = new HMACSHA256(Encoding.Unicode.GetBytes("<HMAC_KEY>")))
             {
-                var hash = hmac.ComputeHash(Encoding.Unicode.GetBytes(password));
-                return hash;
+                return hmac.ComputeHash(Encoding.Unicode.GetBytes(password));
             }
         }
 
@@ -91,9 +89,9 @@ namespace Passwords.DAL
         {
             // Password Key Derivation
             // See http://msdn.microsoft.com/en-us/library/system.security.cryptography.rfc2898derivebytes.aspx
-            Rfc2898DeriveBytes k1 = new Rfc2898DeriveBytes(password, Encoding.Unicode.GetBytes("PasswordsSaltValue"), 1000); // See "The default iteration count is 1000." in http://msdn.microsoft.com/en-us/library/system.security.cryptography.rfc2898derivebytes.aspx
-            cryptoKey = k1.GetBytes(32);   // default len is 32 bytes
-            cryptoIV = k1.GetBytes(16); // default len is 16 bytes
+            Rfc2898DeriveBytes deriveBytes = new Rfc2898DeriveBytes(password, Encoding.Unicode.GetBytes("PasswordsSaltValue"), 1000); // See "The default iteration count is 1000." in http://msdn.microsoft.com/en-us/library/system.security.cryptography.rfc2898derivebytes.aspx
+            cryptoKey = deriveBytes.GetBytes(32);   // default len is 32 bytes
+            cryptoIV = deriveBytes.GetBytes(16); // default len is 16 bytes
         }
 
         public static void CreateCryptoKey(SecureString password, out byte[] cryptoKey, out byte[] cryptoIV)
@@ -107,13 +105,13 @@ namespace Passwords.DAL
                 pass = new byte[chars];
                 Marshal.Copy(str, pass, 0, chars);
 
-                var k1 = new Rfc2898DeriveBytes(
+                var deriveBytes = new Rfc2898DeriveBytes(
                      pass, // keyword
                      Encoding.Unicode.GetBytes("PasswordsSaltValue"),
                      1000
                  ); // See "The default iteration count is 1000." in http://msdn.microsoft.com/en-us/library/system.security.cryptography.rfc2898derivebytes.aspx
-                cryptoKey = k1.GetBytes(32);   // default len is 32 bytes
-                cryptoIV = k1.GetBytes(16); // default len is 16 bytes
+                cryptoKey = deriveBytes.GetBytes(32);   // default len is 32 bytes
+                cryptoIV = deriveBytes.GetBytes(16); // default len is 16 bytes
             }
             finally
             {
@@ -140,13 +138,13 @@ namespace Passwords.DAL
                 pass = new byte[chars];
                 Marshal.Copy(str, pass, 0, chars);
 
-                var k1 = new Rfc2898DeriveBytes(
+                var deriveBytes = new Rfc2898DeriveBytes(
                      pass, // keyword
                      Encoding.Unicode.GetBytes("PasswordsSaltValue"),
                      1000
                  ); // See "The default iteration count is 1000." in http://msdn.microsoft.com/en-us/library/system.security.cryptography.rfc2898derivebytes.aspx
-                cryptoKey = k1.GetBytes(32);   // default len is 32 bytes
-                cryptoIV = k1.GetBytes(16); // default len is 16 bytes
+                cryptoKey = deriveBytes.GetBytes(32);   // default len is 32 bytes
+                cryptoIV = deriveBytes.GetBytes(16); // default len is 16 bytes
             }
             finally
             {

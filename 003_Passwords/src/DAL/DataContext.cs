@@ -167,7 +167,7 @@ namespace Passwords.DAL
             {
                 // The sync serializer is created on first use, since many contexts never touch
                 // sync data.
-                return (this.syncSerializer ?? (this.syncSerializer = new DataContractSerializer(typeof(SyncTable))));
+                return this.syncSerializer ?? (this.syncSerializer = new DataContractSerializer(typeof(SyncTable)));
             }
         }
         /// <summary>
@@ -306,13 +306,12 @@ namespace Passwords.DAL
                 {
                     // The file is decrypted with the key and IV set at login, so it only reads
                     // with the same master password that was active when it was written.
-                    var value = passwordSerializer.ReadObject(crypto) as PasswordContract;
-                    return value;
+                    return passwordSerializer.ReadObject(crypto) as PasswordContract;
                 }
             }
             catch (Exception e)
             {
-                System.Diagnostics.Trace.WriteLine(e.Message);
+                Trace.WriteLine(e.Message);
                 return null;
             }
         }
@@ -332,7 +331,7 @@ namespace Passwords.DAL
             {
                 throw new ArgumentNullException("categoryId");
             }
-            string path = Path.Combine(CurrentCategoriesFolder, categoryId + PasswordExt);
+            string path = Path.Combine(CurrentCategoriesFolder, categoryId + CategoryExt);
             if (!storage.FileExists(path))
             {
                 return null;
@@ -343,13 +342,12 @@ namespace Passwords.DAL
             {
                 using (var file = storage.OpenFile(path, FileMode.Open, FileAccess.Read))
                 {
-                    var value = categorySerializer.ReadObject(file)as CategoryContract;
-                    return value;
+                    return categorySerializer.ReadObject(file) as CategoryContract;
                 }
             }
             catch (Exception e)
             {
-                System.Diagnostics.Trace.Write(e.Message);
+                Trace.Write(e.Message);
                 return null;
             }
         }
@@ -371,7 +369,7 @@ namespace Passwords.DAL
             }
             // The field file has the same name as the password file but lives in the Fields
             // folder.
-            string path = Path.Combine(CurrentFieldsFolder, passwordId + PasswordExt);
+            string path = Path.Combine(CurrentFieldsFolder, passwordId + FieldExt);
             if (!storage.FileExists(path))
             {
                 return null;
@@ -457,7 +455,7 @@ namespace Passwords.DAL
         /// <param name="fields">The fields to save.</param>
         private void SavePasswordFields(string passwordId, FieldCollection fields)
         {
-            string fileName = Path.Combine(CurrentFieldsFolder, passwordId + PasswordExt);
+            string fileName = Path.Combine(CurrentFieldsFolder, passwordId + FieldExt);
             using (var stream = storage.OpenFile(fileName, FileMode.Create, FileAccess.Write))
             using (var transform = Aes.CreateEncryptor())
             using (CryptoStream crypto = new CryptoStream(stream, transform, CryptoStreamMode.Write))
@@ -486,7 +484,7 @@ namespace Passwords.DAL
                 category.Id = Guid.NewGuid().ToString();
             }
             string categoryId = category.Id;
-            string fileName = Path.Combine(CurrentCategoriesFolder, categoryId + PasswordExt);
+            string fileName = Path.Combine(CurrentCategoriesFolder, categoryId + CategoryExt);
             // Category files are written as plain serialized data, without the AES stream used for
             // passwords.
             using (var stream = storage.OpenFile(fileName, FileMode.Create, FileAccess.Write))
@@ -520,7 +518,7 @@ namespace Passwords.DAL
                 throw new ArgumentNullException("passwordId");
             }
             string pathDataFile = Path.Combine(CurrentPasswordsFolder, passwordId + PasswordExt);
-            string pathDetailsFile = Path.Combine(CurrentFieldsFolder, passwordId + PasswordExt);
+            string pathDetailsFile = Path.Combine(CurrentFieldsFolder, passwordId + FieldExt);
             // The field file is deleted before the data file. No existence check is made here,
             // unlike DeleteCategory.
             storage.DeleteFile(pathDetailsFile);
@@ -542,7 +540,7 @@ namespace Passwords.DAL
             {
                 throw new ArgumentNullException("categoryId");
             }
-            string path = Path.Combine(CurrentCategoriesFolder, categoryId + PasswordExt);
+            string path = Path.Combine(CurrentCategoriesFolder, categoryId + CategoryExt);
             if (storage.FileExists(path))
             {
                 storage.DeleteFile(path);
@@ -642,8 +640,7 @@ namespace Passwords.DAL
                 int count = (int) stream.Length;
                 using (BinaryReader reader = new BinaryReader(stream))
                 {
-                    var result = reader.ReadBytes(count);
-                    return result;
+                    return reader.ReadBytes(count);
                 }
             }
 
@@ -900,9 +897,9 @@ namespace Passwords.DAL
                 var directories = storage.GetDirectoryNames(pathPattern);
                 foreach (var item in directories)
                 {
-                    string pathDict = Path.Combine(path, item);
-                    DeleteFolders(pathDict);
-                    storage.DeleteDirectory(pathDict);
+                    string pathDirectory = Path.Combine(path, item);
+                    DeleteFolders(pathDirectory);
+                    storage.DeleteDirectory(pathDirectory);
                 }
                 var files = storage.GetFileNames(pathPattern);
                 foreach (var item in files)
@@ -958,26 +955,25 @@ namespace Passwords.DAL
             {
                 return null;
             }
-            var fsr = new DataContractSerializer(typeof(FieldContract[]));
+            var serializer = new DataContractSerializer(typeof(FieldContract[]));
             try
             {
-                using (MemoryStream stream1 = new MemoryStream(password.EncryptedDetails))
+                using (MemoryStream stream = new MemoryStream(password.EncryptedDetails))
                 {
-                    stream1.Position = 0;
+                    stream.Position = 0;
                     using (ICryptoTransform transform = this.Aes.CreateDecryptor())
-                    using (Stream stream3 = new CryptoStream(stream1, transform, CryptoStreamMode.Read))
+                    using (Stream crypto = new CryptoStream(stream, transform, CryptoStreamMode.Read))
                     {
-                        var value = fsr.ReadObject(stream3) as FieldContract[];
-                        return value;
+                        return serializer.ReadObject(crypto) as FieldContract[];
                     }
                 }
             }
             catch
             {
                 // Breaks into an attached debugger on a decrypt failure, then passes the error on.
-                if (System.Diagnostics.Debugger.IsAttached)
+                if (Debugger.IsAttached)
                 {
-                    System.Diagnostics.Debugger.Break();
+                    Debugger.Break();
                 }
                 throw;
             }
@@ -998,10 +994,9 @@ namespace Passwords.DAL
             {
                 return null;
             }
-            using (Stream stream1 = storage.OpenFile(path, FileMode.Open))
+            using (Stream stream = storage.OpenFile(path, FileMode.Open))
             {
-                var value = SyncSerializer.ReadObject(stream1) as SyncTable;
-                return value;
+                return SyncSerializer.ReadObject(stream) as SyncTable;
             }
         }
         /// <summary>
