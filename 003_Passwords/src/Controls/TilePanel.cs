@@ -39,18 +39,14 @@ namespace Passwords.Controls
                 column = MAX_TILES;
             int rows = (count + column - 1) / column;
 
-            // Despite the names, desiredWidth holds the height (rows * TileHeight) and
-            // desiredHeight holds the width; the Size below is built in the correct order.
-            double desiredWidth = (double)(this.TileHeight * rows);
+            double desiredHeight = this.TileHeight * rows;
             double width = availableSize.Width;
             // An unbounded width counts as 0, so the panel asks only for the width of its columns.
             if (Double.IsInfinity(width))
                 width = 0;
 
-            double desiredHeight = Math.Max(this.TileWidth * column, width);
-            Size desiredSize = new Size(desiredHeight, desiredWidth);
-
-            return desiredSize;
+            double desiredWidth = Math.Max(this.TileWidth * column, width);
+            return new Size(desiredWidth, desiredHeight);
         }
 
         protected override Size ArrangeOverride(Size finalSize)
@@ -88,11 +84,9 @@ namespace Passwords.Controls
                 }
             }
 
-            // The returned size uses the same swapped naming as in MeasureOverride.
-            double desiredWidth = (double)(tileHeight * rows);
-            double desiredHeight = Math.Max(this.TileWidth * columnsOnPage, finalSize.Width);
-            Size desiredSize = new Size(desiredHeight, desiredWidth);
-            return desiredSize;
+            double desiredHeight = tileHeight * rows;
+            double desiredWidth = Math.Max(this.TileWidth * columnsOnPage, finalSize.Width);
+            return new Size(desiredWidth, desiredHeight);
         }
     }
 }

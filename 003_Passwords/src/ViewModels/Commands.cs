@@ -44,9 +44,9 @@ namespace Passwords.ViewModels
 
 		public static readonly RoutedUICommand SavePasswordCommand = new RoutedUICommand("save password", "SavePasswordCommand", typeof(Commands));
 
-		public static readonly RoutedUICommand UndoPasswordCommand = new RoutedUICommand("cancel password", "CancelPasswordCommand", typeof(Commands));
+		public static readonly RoutedUICommand UndoPasswordCommand = new RoutedUICommand("undo password", "UndoPasswordCommand", typeof(Commands));
 
-		public static readonly RoutedUICommand CancelPasswordCommand = new RoutedUICommand("undo password", "UndoPasswordCommand", typeof(Commands));
+		public static readonly RoutedUICommand CancelPasswordCommand = new RoutedUICommand("cancel password", "CancelPasswordCommand", typeof(Commands));
 
 		public static readonly RoutedUICommand SaveCategoryCommand = new RoutedUICommand("save category", "SaveCategoryCommand", typeof(Commands));
 

@@ -14,7 +14,7 @@ namespace Passwords.ViewModels
 		/// Lower, upper and digits start on, special characters off, at length 10.
 		/// </summary>
 		bool useLowerCase = true;
-		bool userUpperCase = true;
+		bool useUpperCase = true;
 		bool useDigits = true;
 		int numChars = 10;
 		string strengthText = "weak";
@@ -60,7 +60,7 @@ namespace Passwords.ViewModels
 			get { return field; }
 			set
 			{
-				if ((object)field != (object)value)
+				if (field != value)
 				{
 					field = value;
 					OnPropertyChanged("Field");
@@ -125,12 +125,12 @@ namespace Passwords.ViewModels
 
 		public bool UseUpperCase
 		{
-			get { return userUpperCase; }
+			get { return useUpperCase; }
 			set
 			{
-				if (userUpperCase != value)
+				if (useUpperCase != value)
 				{
-					userUpperCase = value;
+					useUpperCase = value;
 					OnPropertyChanged("UseUpperCase");
 				}
 			}
@@ -181,14 +181,14 @@ namespace Passwords.ViewModels
 		/// </summary>
 		public void GeneratePassword()
 		{
-			Complexity pCat = Complexity.None;
+			Complexity complexity = Complexity.None;
 
-			if (useDigits) pCat |= Complexity.Digits;
-			if (useLowerCase) pCat |= Complexity.Lowercase;
-			if (UseUpperCase) pCat |= Complexity.Uppercase;
-			if (useSpecial) pCat |= Complexity.Complex;
+			if (useDigits) complexity |= Complexity.Digits;
+			if (useLowerCase) complexity |= Complexity.Lowercase;
+			if (UseUpperCase) complexity |= Complexity.Uppercase;
+			if (useSpecial) complexity |= Complexity.Complex;
 
-			Password = PasswordUtility.GeneratePassword(pCat, numChars);
+			Password = PasswordUtility.GeneratePassword(complexity, numChars);
 		}
 
 		private void BindCommands()
