@@ -42,13 +42,11 @@ namespace Passwords.Models
         {
             var passwordIdDict = password.Categories.ToDictionary(c => c.Id);
 
-            IEnumerable<SelectedCategory> liste
+            IEnumerable<SelectedCategory> selectedCategories
                 = from c in viewModel.Categories
                   select new SelectedCategory(c, passwordIdDict.ContainsKey(c.Id ?? string.Empty));
 
-            var collection = new ObservableChildCollection<SelectedCategory>(password, liste);
-
-            return collection;
+            return new ObservableChildCollection<SelectedCategory>(password, selectedCategories);
         }
     }
 }

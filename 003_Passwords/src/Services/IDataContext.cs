@@ -5,7 +5,7 @@ using Passwords.Models;
 
 namespace Passwords.Services {
     public interface IDataContext {
-        CategoryContract FindCategory(string p);
+        CategoryContract FindCategory(string id);
         void AddCategory(CategoryContract category);
         void AddPassword(PasswordContract password);
         PasswordContract FindPassword(Guid guid);

@@ -2,7 +2,9 @@ namespace Passwords.Services
 {
     using System;
     using System.Collections.Generic;
+    using System.Collections.ObjectModel;
     using System.ComponentModel;
+    using System.Diagnostics;
     using System.IO;
     using System.IO.Compression;
     using System.IO.IsolatedStorage;
@@ -29,8 +31,8 @@ namespace Passwords.Services
         private int count;
         private int index;
         private IDataContext dataContext;
-        private System.Collections.ObjectModel.ObservableCollection<NamedDevice> namedDevices;
-        private System.Collections.ObjectModel.ObservableCollection<Backup> backups;
+        private ObservableCollection<NamedDevice> namedDevices;
+        private ObservableCollection<Backup> backups;
         private ServiceState state;
         private SyncMode syncMode;
 
@@ -135,7 +137,7 @@ namespace Passwords.Services
         /// <summary>
         /// Gets or sets the debugger
         /// </summary>
-        public bool Debbuger { get; set; }
+        public bool Debugger { get; set; }
 
         /// <summary>
         /// Gets the aes
@@ -228,13 +230,13 @@ namespace Passwords.Services
         /// <summary>
         /// Gets the devices
         /// </summary>
-        public System.Collections.ObjectModel.ObservableCollection<NamedDevice> NamedDevices
+        public ObservableCollection<NamedDevice> NamedDevices
         {
             get
             {
                 if (namedDevices == null)
                 {
-                    namedDevices = new System.Collections.ObjectModel.ObservableCollection<NamedDevice>();
+                    namedDevices = new ObservableCollection<NamedDevice>();
                     LoadNamedDevices();
                 }
 
@@ -245,13 +247,13 @@ namespace Passwords.Services
         /// <summary>
         /// Gets the backups
         /// </summary>
-        public System.Collections.ObjectModel.ObservableCollection<Backup> Backups
+        public ObservableCollection<Backup> Backups
         {
             get
             {
                 if (backups == null)
                 {
-                    backups = new System.Collections.ObjectModel.ObservableCollection<Backup>();
+                    backups = new ObservableCollection<Backup>();
                     LoadBackups();
                 }
 
@@ -304,7 +306,7 @@ namespace Passwords.Services
                 if (this.Backup.Categories == null)
                 {
                     this.DeleteNonExistingCategories();
-                    this.Backup.Categories = new System.Collections.ObjectModel.ObservableCollection<CategoryContract>(DataContext.Categories);
+                    this.Backup.Categories = new ObservableCollection<CategoryContract>(DataContext.Categories);
                 }
             }
         }
@@ -317,7 +319,7 @@ namespace Passwords.Services
                 {
                     this.DeleteNonExistingPasswords();
                     this.DeleteNonExistingCategories();
-                    this.Backup.Passwords = new System.Collections.ObjectModel.ObservableCollection<PasswordContract>(DataContext.Passwords);
+                    this.Backup.Passwords = new ObservableCollection<PasswordContract>(DataContext.Passwords);
                 }
             }
         }
@@ -429,8 +431,8 @@ namespace Passwords.Services
                         }
                         catch (Exception ex)
                         {
-                            System.Diagnostics.Trace.WriteLine("Could not read backup");
-                            System.Diagnostics.Trace.WriteLine(ex.Message);
+                            Trace.WriteLine("Could not read backup");
+                            Trace.WriteLine(ex.Message);
                         }
                     }
 
@@ -530,8 +532,8 @@ namespace Passwords.Services
                 State = BackupState.Uploading,
                 Name = NameFromDeviceId(deviceId),
                 DateCreated = DateTime.Now,
-                Categories = new System.Collections.ObjectModel.ObservableCollection<CategoryContract>(),
-                Passwords = new System.Collections.ObjectModel.ObservableCollection<PasswordContract>()
+                Categories = new ObservableCollection<CategoryContract>(),
+                Passwords = new ObservableCollection<PasswordContract>()
             };
 
             Application.Current.Dispatcher.Invoke(
@@ -606,8 +608,7 @@ namespace Passwords.Services
         /// <param name="clientId"></param>
         public Backup FindBackup(Guid clientId)
         {
-            Backup backup = this.Backups.Where(b => b.Id == clientId).FirstOrDefault();
-            return backup;
+            return this.Backups.Where(b => b.Id == clientId).FirstOrDefault();
         }
 
         /// <summary>

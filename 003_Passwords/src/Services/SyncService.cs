@@ -213,7 +213,7 @@ namespace Passwords.Services
 			SyncContext context = SyncContext.Current;
 			context.RaiseStateChanged(ServiceState.GetBackups);
 
-			BackupDataContract[] contract = context.Backups.Where(b => BackupUtils.EqualsPassword(b.PasswordHash, passwordHash))
+			return context.Backups.Where(b => BackupUtils.EqualsPassword(b.PasswordHash, passwordHash))
 								  .Select(b => new BackupDataContract
 								  {
 									  Info = b.Info,
@@ -223,8 +223,6 @@ namespace Passwords.Services
 									  PasswordCount = b.Passwords.Count,
 									  CategoryCount = b.Categories.Count,
 								  }).ToArray();
-
-			return contract;
 		}
 
 		public bool SelectBackup(Guid sessionId, int backupId)

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Collections.ObjectModel;
 using System.Linq;
 using Passwords.Models;
 using Passwords.ViewModels;
@@ -29,7 +30,7 @@ namespace Passwords.Utils
     /// <param name="password">The password to reorder.</param>
     /// <param name="originalName">The name that was used to order it up to now. If the name of the password doesn't match
     /// this name, then reordering is required. A comparer with this name is used for all comparisons before the reordering.</param>
-    public static void Reorder(this System.Collections.ObjectModel.ObservableCollection<PasswordContract> collection, PasswordContract password, string originalName)
+    public static void Reorder(this ObservableCollection<PasswordContract> collection, PasswordContract password, string originalName)
     {
       if (password == null)
       {
@@ -86,7 +87,7 @@ namespace Passwords.Utils
     /// <param name="category">The category to reorder.</param>
     /// <param name="originalName">The name that was used to order it up to now. If the name of the category doesn't match
     /// this name, then reordering is required. A comparer with this name is used for all comparisons before the reordering.</param>
-    public static void Reorder(this System.Collections.ObjectModel.ObservableCollection<CategoryContract> collection, CategoryContract category, string originalName)
+    public static void Reorder(this ObservableCollection<CategoryContract> collection, CategoryContract category, string originalName)
     {
       if (category == null)
       {
@@ -284,12 +285,12 @@ namespace Passwords.Utils
           // if it isn't present in the password.
           // Note that even if it IS present in the password, we need to update its name from the template
           // to make sure we keep all passwords up to date.
-          FieldContract field2 = passwordField ?? field.Clone();
-          field2.Name = field.Name;
+          FieldContract editField = passwordField ?? field.Clone();
+          editField.Name = field.Name;
           // Make sure that a field is not mistaken for a custom field if it becomes one
           // after a template change.
-          field2.IsCustom = false;
-          collection.Add(field2);
+          editField.IsCustom = false;
+          collection.Add(editField);
         }
       }
       // Then we're adding custom fields.
@@ -369,12 +370,12 @@ namespace Passwords.Utils
         viewModel.Categories.Reorder(category, originalName);
       }
       viewModel.Context.SaveCategory(category);
-      // A category belongs in Templates exactly when it has fields. c1 != c2 means its template
-      // membership has to be added or removed.
-      bool c1 = viewModel.Templates.Contains(category), c2 = category.Fields.Count > 0;
-      if (c1 != c2)
+      // A category belongs in Templates exactly when it has fields. isTemplate != hasFields means
+      // its template membership has to be added or removed.
+      bool isTemplate = viewModel.Templates.Contains(category), hasFields = category.Fields.Count > 0;
+      if (isTemplate != hasFields)
       {
-        if (c2)
+        if (hasFields)
         {
           viewModel.Templates.SortInto(category);
         }
@@ -384,7 +385,7 @@ namespace Passwords.Utils
         }
       }
       else
-      if (c2)
+      if (hasFields)
       {
         viewModel.Templates.Reorder(category, originalName);
       }
@@ -457,7 +458,7 @@ namespace Passwords.Utils
     public static FieldContract Clone(this FieldContract src)
     {
       // IsCustom is not copied, so a clone takes FieldContract's default for it.
-      FieldContract dst = new FieldContract
+      return new FieldContract
       {
         Id = src.Id,
         ViewModel = src.ViewModel,
@@ -468,7 +469,6 @@ namespace Passwords.Utils
         Value = src.Value,
         IsModified = src.IsModified
       };
-      return dst;
     }
   }
 }

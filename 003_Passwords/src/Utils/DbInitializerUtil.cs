@@ -54,11 +54,10 @@ namespace Passwords.Utils
             using (var stream = new MemoryStream(Encoding.Default.GetBytes(Properties.Resources.EmptyDb)))
             {
                 stream.Position = 0;
-                var reader = new DataContractSerializer(typeof(Backup));
+                var serializer = new DataContractSerializer(typeof(Backup));
                 // The 'as' cast yields null when the XML holds a different type, which the caller
                 // rejects.
-                var backup = reader.ReadObject(stream) as Backup;
-                return backup;
+                return serializer.ReadObject(stream) as Backup;
             }
         }
     }

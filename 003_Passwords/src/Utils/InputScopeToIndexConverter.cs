@@ -28,8 +28,7 @@ namespace Passwords.Utils
         public object Convert(object value, Type targetType, object parameter, System.Globalization.CultureInfo culture)
         {
             var scope = (PhoneInputScopeNameValue)value;
-            var index = Array.IndexOf(available, scope);
-            return index;
+            return Array.IndexOf(available, scope);
         }
 
         public object ConvertBack(object value, Type targetType, object parameter, System.Globalization.CultureInfo culture)

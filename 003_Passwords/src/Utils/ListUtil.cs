@@ -23,12 +23,12 @@ namespace Passwords.Utils
 			{
 				// ToDictionary throws on duplicate items, so the incoming list must hold each
 				// entry once.
-				Dictionary<PasswordContract, bool> test = items.ToDictionary(c => c, v => true);
+				Dictionary<PasswordContract, bool> lookup = items.ToDictionary(c => c, v => true);
 
 				for (int i = 0; i < target.Count; i++)
 				{
 					PasswordContract item = target[i];
-					if (test.ContainsKey(item) == false)
+					if (lookup.ContainsKey(item) == false)
 					{
 						target.RemoveAt(i);
 						// Step back after removal so the item that shifted into this slot is not
@@ -37,12 +37,12 @@ namespace Passwords.Utils
 					}
 				}
 
-				test = target.ToDictionary(c => c, v => true);
+				lookup = target.ToDictionary(c => c, v => true);
 
 				for (int i = 0; i < items.Count; i++)
 				{
 					PasswordContract item = items[i];
-					if (test.ContainsKey(item) == false)
+					if (lookup.ContainsKey(item) == false)
 					{
 						// Sorted insert keeps the displayed order without a full re-sort.
 						DataUtil.SortInto(target, item);

@@ -114,15 +114,15 @@ namespace Passwords.Utils
                 sb.Append(next);
             }
 
-            var temp = sb.ToString();
+            var password = sb.ToString();
 
             if (randomNumbers.Length > 3 && HasComplex(complexity))
             {
                 // Ensure to have at least 1 complex character
-                if (temp.IndexOfAny(complex.ToArray()) < 0)
+                if (password.IndexOfAny(complex.ToArray()) < 0)
                 {
                     rand.GetBytes(randomNumbers);
-                    var insertPos = randomNumbers[0] % temp.Length;
+                    var insertPos = randomNumbers[0] % password.Length;
                     var insertChar = complex[randomNumbers[1] % complex.Length];
                     sb[insertPos] = insertChar;
                 }
@@ -131,18 +131,17 @@ namespace Passwords.Utils
             if (randomNumbers.Length > 2 && HasNumbers(complexity))
             {
                 // Ensure to have at least 1 number
-                if (temp.IndexOfAny(digits.ToArray()) < 0)
+                if (password.IndexOfAny(digits.ToArray()) < 0)
                 {
                     rand.GetBytes(randomNumbers);
-                    var insertPos = randomNumbers[0] % temp.Length;
+                    var insertPos = randomNumbers[0] % password.Length;
                     var insertChar = digits[randomNumbers[1] % digits.Length];
                     sb[insertPos] = insertChar;
                 }
             }
 
             rand.Dispose();
-            temp = sb.ToString();
-            return temp;
+            return sb.ToString();
         }
 
         private static string GetCharMap(Complexity complexity)

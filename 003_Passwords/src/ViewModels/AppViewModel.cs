@@ -514,9 +514,8 @@ namespace Passwords.ViewModels
             {
                 data.AppDisplayMode = appDisplayMode;
             }
-            var previous = oldValue;
             // The backup model lives only while its screen is shown and is disposed on leaving it.
-            if (previous == AppDisplayMode.BackupAndRestore)
+            if (oldValue == AppDisplayMode.BackupAndRestore)
             {
                 if (BackupModel != null)
                 {

@@ -42,8 +42,7 @@ namespace Passwords.ViewModels
                     this.selectedBackups = value;
                     this.OnPropertyChanged("SelectedBackups");
 
-                    var backup = value != null && value.Count > 0 ? value[0] as Backup : null;
-                    this.SelectedBackup = backup;
+                    this.SelectedBackup = value != null && value.Count > 0 ? value[0] as Backup : null;
                 }
             }
         }
@@ -154,12 +153,12 @@ namespace Passwords.ViewModels
                 {
                     string filename = dlg.FileName;
 
-                    var dct = new DataContractSerializer(typeof(Backup));
+                    var serializer = new DataContractSerializer(typeof(Backup));
                     try
                     {
                         using (var stream = new FileStream(filename, FileMode.Create, FileAccess.Write))
                         {
-                            dct.WriteObject(stream, backup);
+                            serializer.WriteObject(stream, backup);
                         }
                     }
                     catch (Exception ex)
@@ -184,12 +183,12 @@ namespace Passwords.ViewModels
             {
                 string filename = dlg.FileName;
 
-                var dct = new DataContractSerializer(typeof(Backup));
+                var serializer = new DataContractSerializer(typeof(Backup));
                 try
                 {
                     using (var stream = new FileStream(filename, FileMode.Open, FileAccess.Read))
                     {
-                        var backup = dct.ReadObject(stream) as Backup;
+                        var backup = serializer.ReadObject(stream) as Backup;
                         backup.Id = Guid.NewGuid(); // Generate a new id
                         if (!backup.Name.StartsWith("Import ")) 
                         { 
