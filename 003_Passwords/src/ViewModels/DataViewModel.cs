@@ -333,14 +333,14 @@ namespace Passwords.ViewModels
         return selectedPasswords;
       }
       // Invariant: the displayed selectedPasswords collection holds exactly the items of the
-      // source list _selectedPasswords; the source is kept so ReorderPassword and the Passwords
+      // source list selectedPasswordsSource; the source is kept so ReorderPassword and the Passwords
       // display mode can refill from it.
       private set {
         // When value is assigned, fill SelectedPasswords with value to maintain the following invariant:
-        // - SelectedPasswords.Contains(p) is true if and only if _selectedPasswords.Contains(p) is true
-        if(_selectedPasswords == value)
+        // - SelectedPasswords.Contains(p) is true if and only if selectedPasswordsSource.Contains(p) is true
+        if(selectedPasswordsSource == value)
           return;
-        _selectedPasswords = value;
+        selectedPasswordsSource = value;
         // Reading the property creates selectedPasswords if it is still null, so Fill always has a
         // target.
         var target = SelectedPasswords;
@@ -651,18 +651,18 @@ namespace Passwords.ViewModels
       var caption = AppResources.MsgBackupPasswords;
       var label = AppResources.BackupBtn;
       if(MessageBox.Show(caption, label, MessageBoxButton.OKCancel) == MessageBoxResult.OK) {
-        var srv = SyncContext.Current;
-        if(srv != null) {
+        var currentContext = SyncContext.Current;
+        if(currentContext != null) {
           // Nothing is saved when there is no current sync context.
-          var backup = srv.CreateNewBackup(Guid.NewGuid(), srv.DeviceId);
+          var backup = currentContext.CreateNewBackup(Guid.NewGuid(), currentContext.DeviceId);
           backup.Name = Environment.MachineName;
-          backup.DeviceId = srv.DeviceId;
+          backup.DeviceId = currentContext.DeviceId;
           backup.DateCreated = DateTime.Now;
           backup.State = BackupState.Saved;
           backup.PasswordHash = Context.PasswordHash;
           backup.Categories = new ObservableCollection<CategoryContract>(Categories.Select(c=>CreateBackupCategory(c)));
           backup.Passwords = new ObservableCollection<PasswordContract>(Passwords.Select(p=>CreateBackupPassword(p)));
-          srv.SaveBackup(backup, BackupState.Saved);
+          currentContext.SaveBackup(backup, BackupState.Saved);
         }
       }
     }
@@ -748,9 +748,9 @@ namespace Passwords.ViewModels
       e.Handled = true;
       var oldPassword = selectedPassword;
       if(oldPassword != null) {
-        var newPassword = context.ReadPassword(oldPassword.Guid.ToString());
-        if(newPassword != null)
-          DataUtil.CopyFrom(oldPassword, newPassword);
+        var storedPassword = context.ReadPassword(oldPassword.Guid.ToString());
+        if(storedPassword != null)
+          DataUtil.CopyFrom(oldPassword, storedPassword);
         if(oldPassword.IsNew) {
           DeletePassword(oldPassword);
           oldPassword = null;
@@ -771,14 +771,14 @@ namespace Passwords.ViewModels
       e.Handled = true;
       var password = selectedPassword;
       if(password != null && password.IsNew == false) {
-        var password2 = context.ReadPassword(password.Guid.ToString());
-        if(password2 != null)
-          DataUtil.CopyFrom(password, password2);
+        var storedPassword = context.ReadPassword(password.Guid.ToString());
+        if(storedPassword != null)
+          DataUtil.CopyFrom(password, storedPassword);
         password.LoadFields();
         SelectedPassword = password;
       } else {
-        var password2 = new PasswordContract();
-        DataUtil.CopyFrom(password, password2);
+        var blankPassword = new PasswordContract();
+        DataUtil.CopyFrom(password, blankPassword);
         password.Fields.Clear();
         SelectedPassword = password;
       }
@@ -907,8 +907,8 @@ namespace Passwords.ViewModels
       }
 
       // CategoryIds is overwritten with the ids of all categories after UpdateCategories has used
-      // the chosen ones; the two flags passed to SavePassword are not explained by the code shown
-      // here.
+      // the chosen ones; SavePassword then rebuilds them from the password's Categories and writes
+      // the fields as well.
       password.CategoryIds = Categories.Select(c => c.Id).ToArray();
       context.SavePassword(password, false, true);
       ReorderPassword(password, originalName);
@@ -935,7 +935,7 @@ namespace Passwords.ViewModels
     {
       // A saved password that belongs to the current source list but was not shown yet, such as a
       // new one, is inserted into the displayed list at its sorted place.
-      if(_selectedPasswords != null && _selectedPasswords.Contains(password) && !selectedPasswords.Contains(password))
+      if(selectedPasswordsSource != null && selectedPasswordsSource.Contains(password) && !selectedPasswords.Contains(password))
         selectedPasswords.SortInto(password);
 
       // A rename changes the sort position, so the password is moved in every list that holds it,
@@ -943,7 +943,7 @@ namespace Passwords.ViewModels
       if(password.Name != originalName) {
         this.Passwords.Reorder(password, originalName);
         foreach(var c in password.Categories) {
-          ((ObservableCollection<PasswordContract>)c.Passwords).Reorder(password, originalName);
+          c.Passwords.Reorder(password, originalName);
         }
         if(selectedPasswords.Contains(password))
           selectedPasswords.Reorder(password, originalName);
@@ -1042,20 +1042,20 @@ namespace Passwords.ViewModels
     private void SyncLoginCommand(object sender, ExecutedRoutedEventArgs e)
     {
       e.Handled = true;
-      var passwordCtl = e.Parameter as PasswordBox;
+      var passwordBox = e.Parameter as PasswordBox;
       // A wrong password keeps the prompt open in WrongPassword mode and does not complete the
       // login; a null parameter skips the check and completes with a null password, which
       // GetSyncPassword returns as is.
-      if(passwordCtl != null && !DALUtil.IsEqual(Checksum, DALUtil.ComputeHash(passwordCtl.SecurePassword))) {
+      if(passwordBox != null && !DALUtil.IsEqual(Checksum, DALUtil.ComputeHash(passwordBox.SecurePassword))) {
         SyncDisplayMode = Models.SyncDisplayMode.WrongPassword;
       } else {
         if(SyncDisplayMode == SyncDisplayMode.Login)
           SyncDisplayMode = SyncDisplayMode.None;
-        OnSyncLoginCompleted(passwordCtl != null ? passwordCtl.SecurePassword : null);
+        OnSyncLoginCompleted(passwordBox != null ? passwordBox.SecurePassword : null);
       }
       // The box is cleared in both branches so the typed password does not stay in the control.
-      if(passwordCtl != null)
-        passwordCtl.Clear();
+      if(passwordBox != null)
+        passwordBox.Clear();
     }
 
     private void AddFieldCommand(object sender, ExecutedRoutedEventArgs e)
@@ -1111,16 +1111,14 @@ namespace Passwords.ViewModels
     private void ToggleFaveCommand(object sender, ExecutedRoutedEventArgs e)
     {
       e.Handled = true;
-      var p = SelectedPassword;
-      ToggleFavorite(p);
+      ToggleFavorite(SelectedPassword);
     }
 
     private void DeletePasswordCommand(object sender, ExecutedRoutedEventArgs e)
     {
       e.Handled = true;
       if(MessageBox.Show(AppResources.MsgDeletePassword, AppResources.DeleteBtn, MessageBoxButton.OKCancel) == MessageBoxResult.OK) {
-        var p = SelectedPassword;
-        DeletePassword(p);
+        DeletePassword(SelectedPassword);
       }
     }
 
@@ -1359,7 +1357,7 @@ namespace Passwords.ViewModels
         if(SelectedPassword == null)
           OnDisplayModeChanged(displayMode);
         else
-          selectedPasswords.Fill(_selectedPasswords);
+          selectedPasswords.Fill(selectedPasswordsSource);
         EditCategory = null;
         break;
       case Models.AppDisplayMode.Categories:
@@ -1406,7 +1404,6 @@ namespace Passwords.ViewModels
 
     private void CreateIndexedFields()
     {
-      var editCategory = this.editCategory;
       CategoryEditFields = editCategory != null ? editCategory.Fields : null;
     }
 
@@ -1633,7 +1630,7 @@ namespace Passwords.ViewModels
     private DispatcherTimer syncTimer;
     private SyncDisplayMode syncDisplayMode;
     private SyncContext syncContext;
-    private IList<PasswordContract> _selectedPasswords;
+    private IList<PasswordContract> selectedPasswordsSource;
     private bool isCategoryFocused;
     private string originalCategoryName;
     private string originalPasswordName;
