@@ -157,16 +157,16 @@ namespace Passwords.Models
             if (this.ViewModel != null)
             {
                 // Goes through the Fields property so the collection exists first.
-                ObservableChildCollection<FieldContract> fs = this.Fields;
-                fs.QuietMode = true;
-                fs.Clear();
-                IEnumerable<FieldContract> all = ViewModel.Context.ReadPasswordFields(Guid.ToString());
-                if (all != null)
-                foreach (FieldContract contract in all)
+                ObservableChildCollection<FieldContract> collection = this.Fields;
+                collection.QuietMode = true;
+                collection.Clear();
+                IEnumerable<FieldContract> storedFields = ViewModel.Context.ReadPasswordFields(Guid.ToString());
+                if (storedFields != null)
+                foreach (FieldContract contract in storedFields)
                 {
-                     fs.Add(contract);
+                     collection.Add(contract);
                 }
-                fs.QuietMode = false;
+                collection.QuietMode = false;
             }
         }
     }

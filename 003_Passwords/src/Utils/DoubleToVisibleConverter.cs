@@ -10,8 +10,8 @@ namespace Passwords.Utils
 		public double Trigger { get; set; }
 		public object Convert(object value, Type targetType, object parameter, CultureInfo culture)
 		{
-			var i = (double)value;
-			return i > this.Trigger ? Visibility.Visible : Visibility.Collapsed;
+			var number = (double)value;
+			return number > this.Trigger ? Visibility.Visible : Visibility.Collapsed;
 		}
 
 		public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture)
