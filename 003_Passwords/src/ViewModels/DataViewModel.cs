@@ -735,8 +735,7 @@ namespace Passwords.ViewModels
     {
       e.Handled = true;
       var source = e.OriginalSource as FrameworkElement;
-      var field = (source != null ? source.DataContext : null) as FieldContract;
-      return field;
+      return (source != null ? source.DataContext : null) as FieldContract;
     }
 
     /// <summary>
