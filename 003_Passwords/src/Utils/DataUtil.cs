@@ -370,10 +370,10 @@ namespace Passwords.Utils
         viewModel.Categories.Reorder(category, originalName);
       }
       viewModel.Context.SaveCategory(category);
-      // A category belongs in Templates exactly when it has fields. isTemplate != hasFields means
+      // A category belongs in Templates exactly when it has fields. isInTemplates != hasFields means
       // its template membership has to be added or removed.
-      bool isTemplate = viewModel.Templates.Contains(category), hasFields = category.Fields.Count > 0;
-      if (isTemplate != hasFields)
+      bool isInTemplates = viewModel.Templates.Contains(category), hasFields = category.Fields.Count > 0;
+      if (isInTemplates != hasFields)
       {
         if (hasFields)
         {
